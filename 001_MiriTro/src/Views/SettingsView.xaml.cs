@@ -139,6 +139,10 @@ namespace MiriTro.Views
             var cfg = Config.Current;
             cfg.SkipPatchCheck = PatchToggle.IsChecked == true;
             cfg.CloseOnLaunch = MinimizeToggle.IsChecked == true;
+            cfg.ApiBaseUrl = ApiBox.Text.Trim();
+            cfg.AuthUrl = AuthBox.Text.Trim();
+            cfg.DiscordInviteUrl = InviteBox.Text.Trim();
+            cfg.DonateUrl = DonateBox.Text.Trim();
             cfg.Save();
             FlashSaved();
         }
