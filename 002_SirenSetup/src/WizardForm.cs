@@ -378,7 +378,7 @@ namespace SirenSetup
                 return;
             }
             // leaving the install-location page: validate the directory
-            if (_pages[_page].Controls.Contains(_dir) && !ValidateDir()) return;
+            if (_pages[_page].Contains(_dir) && !ValidateDir()) return;
             ShowPage(_page + 1);
         }
 
