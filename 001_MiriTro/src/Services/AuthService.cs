@@ -29,10 +29,17 @@ public class AuthService
         cfg.DiscordTag = "";
         if (string.IsNullOrEmpty(cfg.AccountId)) cfg.AccountId = Guid.NewGuid().ToString("N");
         cfg.Save();
-        return new AuthResult
+        return new AuthResult { Success = true, Profile = SavedProfile() };
+    }
+
+    /// <summary>The profile of the account just saved to Config.</summary>
+    private static UserProfile SavedProfile()
+    {
+        var cfg = Config.Current;
+        return new UserProfile
         {
-            Success = true,
-            Profile = new UserProfile { Id = cfg.AccountId, DisplayName = name, AvatarUrl = cfg.AvatarUrl, VBucks = cfg.OfflineVBucks },
+            Id = cfg.AccountId, DisplayName = cfg.DisplayName, DiscordTag = cfg.DiscordTag,
+            AvatarUrl = cfg.AvatarUrl, VBucks = cfg.OfflineVBucks,
         };
     }
 
@@ -87,15 +94,7 @@ public class AuthService
                 cfg.DiscordTag = q["tag"] ?? "";
                 cfg.AvatarUrl = q["avatar"] ?? "";
                 cfg.Save();
-                return new AuthResult
-                {
-                    Success = true,
-                    Profile = new UserProfile
-                    {
-                        Id = cfg.AccountId, DisplayName = cfg.DisplayName, DiscordTag = cfg.DiscordTag,
-                        AvatarUrl = cfg.AvatarUrl, VBucks = cfg.OfflineVBucks,
-                    },
-                };
+                return new AuthResult { Success = true, Profile = SavedProfile() };
             }
         }
         catch (Exception e)
