@@ -73,6 +73,7 @@ public class BackendTests : TestHome, IAsyncLifetime
     public async Task Purchase_charges_the_server_and_fills_the_locker_and_a_declined_one_does_not()
     {
         var api = new ApiService();
+        Assert.True((await SignInAsync()).Success);
 
         var ok = await api.PurchaseAsync("stub_glider", 0, new[] { "stub_glider" });
         Assert.True(ok.Success);
@@ -85,12 +86,18 @@ public class BackendTests : TestHome, IAsyncLifetime
         var shop = await api.GetShopCatalogAsync();
         Assert.True(shop.Daily.Single(i => i.Id == "stub_glider").IsOwned);
         Assert.False(shop.Daily.Single(i => i.Id == "stub_outfit").IsOwned);
+
+        // Signed out to a local account: the old token must no longer be sent.
+        Assert.True(new AuthService().SignInOffline("Wren").Success);
+        Assert.Equal("The server declined the purchase.", (await api.PurchaseAsync("stub_glider", 0, new[] { "stub_glider" })).Error);
+        Assert.Equal(500, (await api.GetProfileAsync()).VBucks);
     }
 
     [Fact]
     public async Task Daily_claim_goes_through_the_server_which_keeps_its_own_cooldown()
     {
         var api = new ApiService();
+        Assert.True((await SignInAsync()).Success);
 
         Assert.Equal(450, await api.ClaimDailyAsync());
         Assert.Equal(1450, (await api.GetProfileAsync()).VBucks);

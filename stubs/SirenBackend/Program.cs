@@ -103,8 +103,9 @@ public static class StubServer
             new { id = "solo", gameMode = "Solo", category = "Battle Royale", teamSize = 1, maxPlayers = 100, season = "Stand-in", region = "Local", imageUrl = "/Assets/mode_solo.jpg", status = "Waiting for players", online = true, playersOnIsland = 0, queueSize = 0 },
         }));
         app.MapGet("/api/shop", () => Results.Json(new { bundles, daily }));
-        app.MapPost("/api/shop/purchase", (Purchase p) =>
+        app.MapPost("/api/shop/purchase", (Purchase p, HttpRequest req) =>
         {
+            if (!Authorized(req)) return Results.Unauthorized();
             var price = bundles.FirstOrDefault(b => b.Id == p.OfferId)?.Price ?? daily.FirstOrDefault(i => i.Id == p.OfferId)?.Price;
             if (price is null) return Results.NotFound();
             lock (gate)
@@ -114,8 +115,9 @@ public static class StubServer
                 return Results.Json(new { balance });
             }
         });
-        app.MapPost("/api/daily/claim", () =>
+        app.MapPost("/api/daily/claim", (HttpRequest req) =>
         {
+            if (!Authorized(req)) return Results.Unauthorized();
             lock (gate)
             {
                 if (lastClaim > DateTime.UtcNow.AddHours(-24)) return Results.StatusCode(429);

@@ -35,17 +35,19 @@ public class ApiService
     private string Base => Config.Current.ApiBaseUrl?.TrimEnd('/') ?? "";
     private bool HasBackend => !string.IsNullOrWhiteSpace(Base);
 
+    /// <summary>
+    /// Sets the shared client's header from the current session token before each request through
+    /// _http, and clears it once the token is cleared.
+    /// </summary>
+    private void Authorize() => _http.DefaultRequestHeaders.Authorization =
+        string.IsNullOrEmpty(Config.Current.SessionToken) ? null : new AuthenticationHeaderValue("Bearer", Config.Current.SessionToken);
+
     private async Task<T?> TryGet<T>(string path)
     {
         if (!HasBackend) return default;
         try
         {
-            // This sets the header on the shared client, so it persists for every later request
-            // through _http, including purchases and daily claims. A cleared token does not remove
-            // a header that was already set.
-            if (!string.IsNullOrEmpty(Config.Current.SessionToken))
-                _http.DefaultRequestHeaders.Authorization =
-                    new AuthenticationHeaderValue("Bearer", Config.Current.SessionToken);
+            Authorize();
             var json = await _http.GetStringAsync(Base + "/" + path.TrimStart('/'));
             // Any network error, timeout, non-success status or JSON mismatch returns default, so
             // callers cannot tell "no backend" apart from "request failed"; each caller decides
@@ -276,6 +278,7 @@ public class ApiService
                 // Only the offer id is sent; the price and item ids passed in are used for the
                 // offline path and the local locker, and the server decides what is charged.
                 var content = new StringContent(JsonSerializer.Serialize(new { offerId }), Encoding.UTF8, "application/json");
+                Authorize();
                 var res = await _http.PostAsync(Base + "/api/shop/purchase", content);
                 if (!res.IsSuccessStatusCode)
                     return new PurchaseResult { Error = "The server declined the purchase." };
@@ -327,6 +330,7 @@ public class ApiService
         {
             try
             {
+                Authorize();
                 var res = await _http.PostAsync(Base + "/api/daily/claim", null);
                 if (!res.IsSuccessStatusCode) return 0;
                 var dto = JsonSerializer.Deserialize<ClaimDto>(await res.Content.ReadAsStringAsync(), JsonOpts);

@@ -32,10 +32,11 @@ public partial class LeaderboardsView : UserControl
     private async Task Reload()
     {
         if (!_ready) return;
-        // Sort is read once so the podium, header and rows all use the same key, even if the
-        // selection changes during the await.
-        var sort = Sort;
-        var rows = await _state.Api.GetLeaderboardAsync(Period, sort);
+        // Period and sort are read once so the podium, header and rows all use the same key. An
+        // answer that arrives after the selection changed is dropped; the newer request shows.
+        var (period, sort) = (Period, Sort);
+        var rows = await _state.Api.GetLeaderboardAsync(period, sort);
+        if (period != Period || sort != Sort) return;
 
         var cfg = MiriTro.Core.Config.Current;
         foreach (var r in rows)

@@ -48,9 +48,10 @@ public partial class LibraryView : UserControl
                 BuildDownloads.FillInstalled(remote);
                 foreach (var b in remote) _builds.Add(b);
             }
-            // Builds on this PC that the server doesn't list.
+            // Builds on this PC that the server doesn't list; with the server unreachable, that
+            // includes the ones downloaded from it.
             foreach (var local in Config.Current.Builds
-                         .Where(x => string.IsNullOrEmpty(x.ServerId) && GameService.IsValidBuild(x.Path)))
+                         .Where(x => (remote == null || string.IsNullOrEmpty(x.ServerId)) && GameService.IsValidBuild(x.Path)))
             {
                 _builds.Add(new LibraryBuild
                 {
